@@ -65,10 +65,10 @@ public class LeaderboardManager
     public static void Init()
     {
         Debug.Log("[LEADERBOARD] Authenticating user");
-        PlayGameServices.authenticate();
         // Each call adds these handlers again, so calling Init twice logs each outcome twice.
         GPGManager.authenticationSucceededEvent += AuthenticationSucceeded;
         GPGManager.authenticationFailedEvent += AuthenticationFailed;
+        PlayGameServices.authenticate();
     }
 
     static void AuthenticationSucceeded(string userId)
@@ -439,3 +439,27 @@ public class LeaderboardScore
         this.alias = alias;
     }
 }
+
+public enum LeaderboardTimeScope
+{
+    Today,
+    Week,
+    AllTime
+}
+
+public enum LeaderboardRequestState
+{
+    Undefined,
+    Succeed,
+    Failed
+}
+
+public delegate void LeaderboardRequestActionHandlerFinished(LeaderboardRequestActionHandler handler);
+
+public delegate void LeaderboardRequestHandlerSimpleFinished<WrapperType, PluginType>(LeaderboardRequestHandlerSimple<WrapperType, PluginType> handler);
+
+/// <summary>
+/// Turns the plugin's response into the wrapper's result; declared here because System.Converter
+/// takes its type arguments the other way round.
+/// </summary>
+public delegate WrapperType Converter<WrapperType, PluginType>(PluginType response);
